@@ -10,7 +10,10 @@ namespace LegacyWorldServer
 {
     public static class StandInServer
     {
-        /// <summary>Options: --urls (default http://127.0.0.1:5080), --content (default stubs/game), --build, --version.</summary>
+        /// <summary>
+        /// Options: --urls (default http://127.0.0.1:5080), --content (default stubs/game: dotnet run starts
+        /// the server in its project folder), --build, --version.
+        /// </summary>
         public static WebApplication Build(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
@@ -18,7 +21,7 @@ namespace LegacyWorldServer
                 builder.WebHost.UseUrls("http://127.0.0.1:5080");
             builder.Services.AddSingleton<AccountStore>();
             var app = builder.Build();
-            var content = Path.GetFullPath(app.Configuration["content"] ?? "stubs/game");
+            var content = Path.GetFullPath(app.Configuration["content"] ?? "../game");
             var build = int.Parse(app.Configuration["build"] ?? "1");
             var version = app.Configuration["version"] ?? "0.1.0";
 
