@@ -122,10 +122,11 @@ namespace LegacyWorldServer
         {
             lock (_accounts)
             {
-                if (!_accounts.TryAdd(name, new Account(name, password)))
+                var account = new Account(name, password);
+                if (!_accounts.TryAdd(name, account))
                     return null;
-                _accounts[name].Providers.Add(provider);
-                return _accounts[name];
+                account.Providers.Add(provider);
+                return account;
             }
         }
 

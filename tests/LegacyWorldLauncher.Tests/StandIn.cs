@@ -20,9 +20,10 @@ public sealed class StandIn : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        foreach (var file in Directory.GetFiles(Path.Combine(Repo, "stubs", "game"), "*", SearchOption.AllDirectories))
+        var game = Path.Combine(Repo, "stubs", "game");
+        foreach (var file in Directory.GetFiles(game, "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(Content, Path.GetRelativePath(Path.Combine(Repo, "stubs", "game"), file));
+            var target = Path.Combine(Content, Path.GetRelativePath(game, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }
