@@ -50,8 +50,8 @@ public class AuthTests(StandIn server) : IClassFixture<StandIn>
     {
         var config = StandIn.NewLauncher(server.Url, withApi: false);
 
-        var result = LauncherAuth.SignInOfflineStub(config, "Cedric");
-        var refused = LauncherAuth.SignInOfflineStub(config, "");
+        var result = LauncherAuth.SignInOffline(config, "Cedric");
+        var refused = LauncherAuth.SignInOffline(config, "");
 
         Assert.True(result.Session!.IsSignedIn);
         Assert.Equal("Cedric", LauncherSession.Load(config.GlobalStateDir).DisplayName);
@@ -74,9 +74,9 @@ public class AuthTests(StandIn server) : IClassFixture<StandIn>
     public async Task Refresh_KeepsSessionWhenApiIsDown_SignsOutOnUnknownToken()
     {
         var down = StandIn.NewLauncher(StandIn.DeadUrl());
-        var kept = LauncherAuth.SignInOfflineStub(down, "Edda").Session!;
+        var kept = LauncherAuth.SignInOffline(down, "Edda").Session!;
         var up = StandIn.NewLauncher(server.Url);
-        var stale = LauncherAuth.SignInOfflineStub(up, "Edda").Session!;
+        var stale = LauncherAuth.SignInOffline(up, "Edda").Session!;
 
         await LauncherAuth.RefreshAccountProfileAsync(down, kept, CancellationToken.None);
         await LauncherAuth.RefreshAccountProfileAsync(up, stale, CancellationToken.None);

@@ -22,7 +22,7 @@ public static class LauncherAuth
     public static Task<AuthResult> RegisterAsync(LauncherConfig config, string username, string password, CancellationToken ct)
         => PostCredentialsAsync(config, "auth/register", username, password, ct);
 
-    public static AuthResult SignInOfflineStub(LauncherConfig config, string username)
+    public static AuthResult SignInOffline(LauncherConfig config, string username)
     {
         if (string.IsNullOrWhiteSpace(username))
             return new AuthResult(false, null, "Enter a name to play under.");
